@@ -11,6 +11,8 @@ public class UpgradeTests {
         var rifle = World.Armed("Drift", out var player);
         var recipe = ObjectDB.instance.GetRecipe(rifle);
         Assert.Equal(new[] { 1, 2, 3, 4 }, Enumerable.Range(1, 4).Select(recipe.GetRequiredStationLevel));
+        var oath = ObjectDB.instance.m_recipes.First(r => r.m_item.name == "ORCW_Oath");
+        Assert.Equal(new[] { 5, 5, 6, 6 }, Enumerable.Range(1, 4).Select(oath.GetRequiredStationLevel));
         var wood = recipe.m_resources.First(r => r.m_resItem.name == "Wood");
         Assert.Equal(new[] { 20, 8, 16, 24 }, Enumerable.Range(1, 4).Select(wood.GetAmount));
         // The shot's recipe is not a rifle's: the game's own rules apply to it.
