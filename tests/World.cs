@@ -30,9 +30,13 @@ internal static class World {
         foreach (var key in ObjectDB.instance ? ObjectDB.instance.m_items.Select(i => i.name).Where(n => n.StartsWith("ORCW_")).ToArray() : new string[0])
             ItemManager.Instance.RemoveItem(ItemManager.Instance.GetItem(key));
         PrefabManager.Instance.RemovePrefab("ORCW_Cinder");
-        foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => !t.parent)) Object.Destroy(t.gameObject);
         Player.m_localPlayer = null;
-        Engine.Step();
+        // Objects go at the end of the next frame, after a last Update that may spawn more (the
+        // old player's reload sound), so a second pass clears those.
+        for (int pass = 0; pass < 2; pass++) {
+            foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => !t.parent)) Object.Destroy(t.gameObject);
+            Engine.Step();
+        }
         Log = new StringWriter();
         Console.SetOut(Log);
     }
