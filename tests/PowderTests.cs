@@ -7,9 +7,7 @@ using Xunit;
 public class PowderTests {
     static GameObject Shoot(Player player, out Projectile shot) {
         World.Reload(player);
-        var before = Object.FindObjectsOfType<Projectile>();
-        Assert.True(player.StartAttack());
-        shot = Object.FindObjectsOfType<Projectile>().Except(before).Single();
+        shot = World.Fire(player).Single();
         Engine.Step();
         return Object.FindObjectsOfType<RiflePlume>().Last().gameObject;
     }

@@ -4,12 +4,6 @@ using UnityEngine;
 using Xunit;
 
 public class ShotTests {
-    static Projectile[] Fire(Player player) {
-        var before = Object.FindObjectsOfType<Projectile>();
-        Assert.True(player.StartAttack());
-        return Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
-    }
-
     [Fact]
     public void LocalShotTakesTheProfileAndAimsAtTheScreenCentre() {
         World.Load();
@@ -20,7 +14,7 @@ public class ShotTests {
         target.transform.position = camera.position + camera.forward * 30f;
         target.AddComponent<SphereCollider>().radius = .5f;
         World.Reload(player);
-        var shot = Fire(player).Single();
+        var shot = World.Fire(player).Single();
         Assert.Equal(90f, shot.m_vel.magnitude, 3);
         Assert.Equal(.52f, shot.m_gravity);
         var sight = target.transform.position - camera.forward * .5f - shot.transform.position;
@@ -33,7 +27,7 @@ public class ShotTests {
         World.Armed("Root", out var player);
         Camera.main.enabled = false;
         World.Reload(player);
-        var shots = Fire(player);
+        var shots = World.Fire(player);
         Assert.Equal(3, shots.Length);
         Assert.All(shots, s => Assert.Equal(34f, s.m_damage.m_damage.GetTotalDamage(), 3));
         Assert.All(shots, s => Assert.Equal(50f / 3f, s.m_damage.m_pushForce, 3));
@@ -51,7 +45,7 @@ public class ShotTests {
         player.GetInventory().AddItem(bolts);
         player.EquipItem(bow);
         World.Reload(player);
-        var shot = Fire(player).Single();
+        var shot = World.Fire(player).Single();
         Assert.Equal(200f, shot.m_vel.magnitude, 3);
         Assert.Equal(2f, shot.m_gravity);
         Assert.Equal(112f, shot.m_damage.m_damage.GetTotalDamage());

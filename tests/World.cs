@@ -68,6 +68,13 @@ internal static class World {
         for (int frame = 0; frame < 600 && !player.IsWeaponLoaded(); frame++) Engine.Step();
     }
 
+    /// <summary>Starts the player's attack and returns the projectiles it fired.</summary>
+    internal static Projectile[] Fire(Player player) {
+        var before = Object.FindObjectsOfType<Projectile>();
+        Xunit.Assert.True(player.StartAttack());
+        return Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
+    }
+
     internal static string Catalog() => new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("catalog.txt")).ReadToEnd();
     internal static Entry Entry(string id) => new Entry(Catalog().Split('\n').First(l => l.StartsWith(id + "|")).Trim());
 }
