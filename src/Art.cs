@@ -181,9 +181,9 @@ internal static class ReloadMotion {
  /// <summary>
  /// Returns raw unchanged when the duration or step is not positive, or when raw lies outside the
  /// open range 0 to 1. Otherwise it holds progress back by the part of the fixed step not yet run.
- /// The result never exceeds raw and never falls below previous. Example: raw .5, duration 2, step
- /// .02, remainder .005 give movement .015 and .5 - .0075 = .4925; if previous is .49, the result
- /// is .4925.
+ /// The result never exceeds raw, and never falls below previous unless previous is above raw.
+ /// Example: raw .5, duration 2, step .02, remainder .005 give movement .015 and .5 - .0075 =
+ /// .4925; if previous is .49, the result is .4925.
  /// </summary>
  internal static float Phase(float raw, float previous, float duration, float step, float remainder) {
   if (duration <= 0f || step <= 0f || raw <= 0f || raw >= 1f) return raw;
@@ -334,8 +334,8 @@ public sealed class ArtMarker : MonoBehaviour {
   Vector3 localDesired = wearer.InverseTransformPoint(shoulder + desired);
   Quaternion localWrist = Quaternion.Inverse(wearer.rotation) * hand.rotation;
   float dt = Time.deltaTime, blend = 1f - Mathf.Exp(-dt * 24f);
-  // Mixes in the smoothed values only between progress 0 and .045 at the start and .88 to .99 at
-  // the end; in the middle it follows the raw targets.
+  // Mixes the smoothed values in over progress 0 to .045 and back out over .88 to .99; in the
+  // middle it follows them fully, and at both ends it follows the raw targets.
   float correction = Blend(0f, .045f, visualProgress) * (1f - Blend(.88f, .99f, visualProgress));
   // The first frame, or a hitch longer than .1 s, resets the smoothing to the current pose instead
   // of easing from old values.
