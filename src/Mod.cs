@@ -115,7 +115,7 @@ internal static class ReadyState
     /// Only a successful ammo use by the local player clears the marker, so the next load is a real
     /// reload.
     /// </summary>
-    private static class Fired { private static void Postfix(bool __result, ItemDrop.ItemData ___m_weapon, Humanoid ___m_character) { if (!installed) return; if (__result && ___m_character == Player.m_localPlayer) { var item = ___m_weapon; Spend(item); } } }
+    private static class Fired { private static void Postfix(bool __result, ItemDrop.ItemData ___m_weapon, Humanoid ___m_character) { if (!installed) return; if (__result && ___m_character == Player.m_localPlayer) Spend(___m_weapon); } }
     private static class Restore
     {
         private static void Prefix(Player __instance, ItemDrop.ItemData __0, ItemDrop.ItemData ___m_weaponLoaded)

@@ -117,7 +117,7 @@ namespace BalancedRifles
     internal static float[] LeadIn(float[] mix)
     {
       var s = new float[3360 + mix.Length];
-      Array.Copy((Array)mix, 0, (Array)s, 3360, mix.Length);
+      Array.Copy(mix, 0, s, 3360, mix.Length);
       return s;
     }
 
@@ -366,8 +366,7 @@ namespace BalancedRifles
       shot.spatialBlend = 1f;
       // Example: with the recording loaded, extraHeavy set and Volume 1, the level is .66 * 1.12 =
       // .7392.
-      float shootLevel = (solo ? .66f : .52f) * (extraHeavy ? 1.12f : 1f) * Presentation.Volume;
-      shot.volume = shootLevel;
+      shot.volume = (solo ? .66f : .52f) * (extraHeavy ? 1.12f : 1f) * Presentation.Volume;
       shot.minDistance = 3f;
       shot.maxDistance = 52f;
       shot.rolloffMode = AudioRolloffMode.Linear;
@@ -428,7 +427,7 @@ namespace BalancedRifles
       cloud.Play();
       cloud.Emit(Presentation.Particles(handling.Count));
       var hot = new ParticleSystem.EmitParams { startSize = .024f, startLifetime = .68f,
-        startColor = ember ? (Color32)new Color(1f, .38f, .16f, .9f) : (Color32)new Color(.78f, .72f, .59f, .55f) };
+        startColor = ember ? new Color(1f, .38f, .16f, .9f) : new Color(.78f, .72f, .59f, .55f) };
       // Small, short-lived sparks, a sixth of the main count but at least two, so a count of 18
       // gives 3 and a count of 6 gives 2.
       cloud.Emit(hot, Presentation.Particles(Math.Max(2, handling.Count / 6)));
