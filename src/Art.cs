@@ -407,9 +407,9 @@ public sealed class ArtMarker : MonoBehaviour {
     Player owner = __instance.GetComponentInParent<Player>();
     if (Presentation.Diagonal && owner) marker.gameObject.AddComponent<BackSling>().Bind(owner);
    } else {
-    Player o = __instance.GetComponentInParent<Player>(); if (!o) return;
+    Player owner = __instance.GetComponentInParent<Player>(); if (!owner) return;
     // The current local rotation becomes neutral, the base that LateUpdate tilts from.
-    marker.neutral = marker.transform.localRotation; marker.wearer = o.transform; marker.owner = o;
+    marker.neutral = marker.transform.localRotation; marker.wearer = owner.transform; marker.owner = owner;
    }
   }
  }
@@ -461,13 +461,13 @@ internal sealed class BackSling : MonoBehaviour {
 
  void LateUpdate() {
   if (!left || !right || !hips || !body) return;
-  // down actually points from the hips up to the chest. LookRotation aims z outward from the chest
-  // and y along that line.
-  Vector3 chest = (left.position + right.position) * .5f, down = chest - hips.position;
-  Vector3 across = right.position - left.position, outward = Vector3.Cross(across, down);
+  // upward points from the hips to the chest. LookRotation aims z outward from the chest and y
+  // along that line.
+  Vector3 chest = (left.position + right.position) * .5f, upward = chest - hips.position;
+  Vector3 across = right.position - left.position, outward = Vector3.Cross(across, upward);
   // The cross product's sign depends on bone layout, so it is flipped to match the body's forward.
   if (outward.sqrMagnitude < .0001f) return; if (Vector3.Dot(outward, body.forward) < 0) outward = -outward;
-  Quaternion frame = Quaternion.LookRotation(outward, down);
+  Quaternion frame = Quaternion.LookRotation(outward, upward);
   transform.SetPositionAndRotation(chest + frame * Centre, frame * Tilt);
  }
 
@@ -494,25 +494,25 @@ internal sealed class BackSling : MonoBehaviour {
 
  static Mesh CreateStrap() {
   // Sixteen centreline points, from one end of the strap over the shoulder to the other.
-  Vector3[] side = { new Vector3(.220f,.050f,-.195f), new Vector3(.204f,.069f,-.130f), new Vector3(.191f,.084f,-.065f), new Vector3(.180f,.092f,.002f),
+  Vector3[] centreline = { new Vector3(.220f,.050f,-.195f), new Vector3(.204f,.069f,-.130f), new Vector3(.191f,.084f,-.065f), new Vector3(.180f,.092f,.002f),
    new Vector3(.170f,.077f,.067f), new Vector3(.163f,.040f,.109f), new Vector3(.155f,-.010f,.136f), new Vector3(.151f,-.088f,.146f),
    new Vector3(.155f,-.159f,.145f), new Vector3(.170f,-.221f,.123f), new Vector3(.190f,-.262f,.087f), new Vector3(.204f,-.290f,.035f),
    new Vector3(.209f,-.317f,-.045f), new Vector3(.222f,-.353f,-.132f), new Vector3(.258f,-.432f,-.225f), new Vector3(.295f,-.530f,-.287f) };
-  Vector3[] vertices = new Vector3[side.Length * 4]; Vector2[] uvs = new Vector2[vertices.Length]; List<int> triangles = new List<int>();
-  Vector3 useful = Vector3.right;
-  for (int i = 0; i < side.Length; i++) {
-   Vector3 tangent = (side[Math.Min(i + 1, side.Length - 1)] - side[Math.Max(0, i - 1)]).normalized;
+  Vector3[] vertices = new Vector3[centreline.Length * 4]; Vector2[] uvs = new Vector2[vertices.Length]; List<int> triangles = new List<int>();
+  Vector3 side = Vector3.right;
+  for (int i = 0; i < centreline.Length; i++) {
+   Vector3 tangent = (centreline[Math.Min(i + 1, centreline.Length - 1)] - centreline[Math.Max(0, i - 1)]).normalized;
    // Projects the previous side vector off the new tangent, which carries the frame along the
    // curve without sudden twists.
-   useful = Vector3.ProjectOnPlane(useful, tangent).normalized;
-   Vector3 across = Vector3.Cross(tangent, useful).normalized;
+   side = Vector3.ProjectOnPlane(side, tangent).normalized;
+   Vector3 across = Vector3.Cross(tangent, side).normalized;
    // Each ring is a thin rectangle, .058 wide (.038 at both ends) and .008 thick.
-   float half = i == 0 || i == side.Length - 1 ? .019f : .029f;
+   float half = i == 0 || i == centreline.Length - 1 ? .019f : .029f;
    for (int c = 0; c < 4; c++) {
     int index = i * 4 + c;
     bool outer = c == 1 || c == 2;
-    vertices[index] = side[i] + useful * (outer ? half : -half) + across * (c < 2 ? .004f : -.004f);
-    uvs[index] = new Vector2(outer ? 1 : 0, (float)i / (side.Length - 1));
+    vertices[index] = centreline[i] + side * (outer ? half : -half) + across * (c < 2 ? .004f : -.004f);
+    uvs[index] = new Vector2(outer ? 1 : 0, (float)i / (centreline.Length - 1));
     if (i == 0) continue;
     int next = i * 4 + (c + 1) % 4;
     // Joins each side of the previous ring to the current one with two triangles. 15 segments × 4
