@@ -31,9 +31,9 @@ namespace BalancedRifles {
         /// Reads an embedded resource fully into a byte array; a missing name throws instead of
         /// returning null, so callers never get an empty result.
         /// </summary>
-        private static byte[] Bytes(string s) {
-            using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream(s)) {
-                if (stream == null) throw new Exception("Missing embedded resource " + s);
+        private static byte[] Bytes(string resource) {
+            using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream(resource)) {
+                if (stream == null) throw new Exception("Missing embedded resource " + resource);
                 using (var memory = new MemoryStream()) {
                     stream.CopyTo(memory);
                     return memory.ToArray();

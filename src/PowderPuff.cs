@@ -76,15 +76,15 @@ namespace BalancedRifles
     /// </summary>
     internal static float[] ClickSamples(byte[] bytes)
     {
-      var k = new float[3600];
-      for(int i = 0; i < k.Length; i++)
+      var samples = new float[3600];
+      for(int i = 0; i < samples.Length; i++)
       {
         // The envelope rises over 96 samples and falls over the last 720, so i = 3000 gets
         // 599/720, about 0.83, and i = 3599 gets 0.
-        float e = Math.Min(1f, Math.Min(i / 96f, (3599 - i) / 720f));
-        k[i] = BitConverter.ToInt16(bytes, 78 + 2 * (3120 + i)) / 32768f * e;
+        float envelope = Math.Min(1f, Math.Min(i / 96f, (3599 - i) / 720f));
+        samples[i] = BitConverter.ToInt16(bytes, 78 + 2 * (3120 + i)) / 32768f * envelope;
       }
-      return k;
+      return samples;
     }
 
     /// <summary>
@@ -381,7 +381,7 @@ namespace BalancedRifles
       cloud.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear); var m = cloud.main; m.loop = false;
       m.simulationSpace = ParticleSystemSimulationSpace.World;
       var emit = cloud.emission; emit.enabled = false;
-      var sh = cloud.shape; var n = cloud.noise; var vel = cloud.velocityOverLifetime; var size = cloud.sizeOverLifetime; size.enabled = true; var grow = cloud.colorOverLifetime; grow.enabled = true;
+      var sh = cloud.shape; var n = cloud.noise; var vel = cloud.velocityOverLifetime; var size = cloud.sizeOverLifetime; size.enabled = true; var colour = cloud.colorOverLifetime; colour.enabled = true;
       var grad = new Gradient();
       cloud.GetComponent<ParticleSystemRenderer>().sharedMaterial = Wisps();
       // Example: a Lifetime of 1 gives particles 3.6 to 5.1 s.
@@ -423,7 +423,7 @@ namespace BalancedRifles
         new GradientAlphaKey(.65f * handling.Opacity, 0f), new GradientAlphaKey(.39f * handling.Opacity, .08f),
         new GradientAlphaKey(.29f * handling.Opacity, .42f), new GradientAlphaKey(.14f * handling.Opacity, .73f),
         new GradientAlphaKey(0f, 1f) });
-      grow.color = new ParticleSystem.MinMaxGradient(grad);
+      colour.color = new ParticleSystem.MinMaxGradient(grad);
       cloud.Play();
       cloud.Emit(Presentation.Particles(handling.Count));
       var hot = new ParticleSystem.EmitParams { startSize = .024f, startLifetime = .68f,

@@ -31,8 +31,8 @@ public class LoadTests {
         Assert.Equal(7, Presentation.Particles(10));
     }
 
-    static bool ShortCatalog(string s, ref byte[] __result) {
-        if (s != "catalog.txt") return true;
+    static bool ShortCatalog(string resource, ref byte[] __result) {
+        if (resource != "catalog.txt") return true;
         __result = Encoding.UTF8.GetBytes(string.Join("\n", World.Catalog().Split('\n').Where(l => l.Trim() != "" && !l.StartsWith("#")).Skip(1)));
         return false;
     }
